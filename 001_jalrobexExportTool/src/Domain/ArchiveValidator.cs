@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Xml.Schema;
+using jalrobex.ExportTool.Data;
+using jalrobex.ExportTool.Extensions;
+using jalrobex.ExportTool.Models;
+using Newtonsoft.Json;
+
+namespace jalrobex.ExportTool.Domain
+{
+    public static class ArchiveValidator
+    {
+        public static void ValidateChaining(string archiveDirectory)
+        {
+            ConsoleHelper.Loading("[2.3] - Verifying chaining");
+
+            var dirInfo = new DirectoryInfo(archiveDirectory);
+
+            var files = dirInfo.GetFiles().Where(f => !(f.Name == "FileHashes.txt" || f.FullName.EndsWith(".copy"))).ToList();
+
+            List<QueueItem> receiptItems = new List<QueueItem>();
+            List<QueueItem> closingItems = new List<QueueItem>();
+
+            foreach (var file in files)
+            {
+                var xset = new XmlSchemaSet();
+                if (file.Name.StartsWith("journalReceipt"))
+                {
+                    xset.Add(null, "MODAT_Receipt.xsd");
+                }
+                else if (file.Name.StartsWith("journalClosing"))
+                {
+                    xset.Add(null, "MODAT_DailyClosing.xsd");
+                }
+                else
+                {
+                    continue;
+                }
+
+                ConsoleHelper.CheckForNull(xset, $"Could not validate '{file}'");
+            }
+
+            foreach (var file in files)
+            {
+                if (file.Name.StartsWith("journalReceipt"))
+                {
+                    receiptItems.AddRange(ImportHelper.ParseJournalReceiptV2File(archiveDirectory + "/" + file.Name));
+
+                }
+            }
+
+            foreach (var file in files)
+            {
+                if (file.Name.StartsWith("journalClosing"))
+                {
+                    closingItems.AddRange(ImportHelper.ParseJournalClosingV2File(archiveDirectory + "/" + file.Name));
+                }
+            }
+
+            receiptItems = receiptItems.OrderBy(i => i.TimeStamp).OrderBy(i => i.ReceiptTypeSortOrder).ToList();
+            closingItems = closingItems.OrderBy(i => i.TimeStamp).ToList();
+
+            (bool, string) isvalid = Chainer.CheckIfChainIsBroken(receiptItems);
+
+            if (!isvalid.Item1)
+            {
+                {
+                    ConsoleHelper.Error(isvalid.Item2);
+                    return;
+                }
+            }
+
+
+            ConsoleHelper.Success($"Chaining checks successful");
+        }
+    }
+}
