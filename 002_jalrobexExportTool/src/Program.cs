@@ -193,7 +193,7 @@ namespace jalrobex.ExportTool
           Console.Write("\r\n     Veuillez saisir le nom du dossier de destination à créer dans le répertoire local des exportations ({0}) : ", path);
           path = Console.ReadLine();
           if (path == "") path = @"c:\export\";
-          if (!path.EndsWith(@"\")) { path += "\\\\"; }
+          if (!path.EndsWith(Path.DirectorySeparatorChar)) { path += Path.DirectorySeparatorChar; }
           if (!System.IO.Directory.Exists(path))
           {
             System.IO.Directory.CreateDirectory(path);
@@ -389,12 +389,12 @@ namespace jalrobex.ExportTool
 
       if (choose_export == 12 || choose_export == 1)
       {
-        ExportJournal(path, 0x4652_0000_0000_0000, "journal des grands totaux simples");
+        ExportJournal(path, 0x4652_0000_0000_0000, "journal des grands totaux simples (Totalizer simplified)");
       }
 
       if (choose_export == 13 || choose_export == 1)
       {
-        ExportJournal(path, 0xFF, "journal des grands totaux complets");
+        ExportJournal(path, 0xFF, "journal des grands totaux Complets (Perpetual totalizer with Queue information)");
       }
 
       // Option 14 is left out of "all journals" because it needs a queue row typed by the user.

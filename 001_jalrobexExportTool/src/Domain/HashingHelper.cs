@@ -15,7 +15,7 @@ namespace jalrobex.ExportTool.Domain
 
             var currenthash = BitConverter.ToString(hashableByteArray).Replace("-", "");
 
-            return true;
+            return currenthash == receiptJournal.ftReceiptHash;
         }
 
         public static string GetFileHash(string filePath)

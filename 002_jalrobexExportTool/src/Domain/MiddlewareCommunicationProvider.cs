@@ -252,7 +252,7 @@ namespace jalrobex.ExportTool.Domain
         /// <summary>
         /// FileMode.Create truncates an existing file.
         /// </summary>
-        public void DownloadJournalToFile(string path, long ftJournalType, long from, long to)
+        public void DownloadJournalToFile(string path, long ftJournalType, long from = 0, long to = 0)
         {
             // The file is created before the request, so a failed request still leaves an empty or
             // truncated file; a null stream makes CopyTo throw.

@@ -1,0 +1,9 @@
+using System;
+
+namespace jalrobex.ExportTool.Models
+{
+  public class MiddlewareVersion
+  {
+    public Version Version { get; set; }
+  }
+}
