@@ -35,10 +35,12 @@ namespace jalrobex.ExportTool.Tests
             return new MiddlewareCommunicationProvider(Url, CashBoxId, AccessToken, format);
         }
 
-        // Runs the program as the README starts it, typing the input lines; returns its exit code and output.
+        // Runs the program as the README starts it, in a terminal (script) so that its key presses
+        // can be typed too; returns its exit code and what the terminal showed.
         public (int, string) RunProgram(string input, string arguments = null)
         {
-            var start = new ProcessStartInfo("dotnet", $"jalrobex.ExportTool.dll {arguments ?? $"--url {Url} --cashboxid {CashBoxId} --accesstoken {AccessToken}"}")
+            var command = $"dotnet jalrobex.ExportTool.dll {arguments ?? $"--url {Url} --cashboxid {CashBoxId} --accesstoken {AccessToken}"}";
+            var start = new ProcessStartInfo("script", $"-qec \"{command}\" /dev/null")
             {
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,

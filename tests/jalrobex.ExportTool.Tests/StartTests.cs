@@ -20,7 +20,7 @@ namespace jalrobex.ExportTool.Tests
             Assert.Equal(0, exitCode);
             Assert.Contains("Communication établie", output);
             Assert.Contains("commande \"foo\" non reconnue", output);
-            Assert.Contains("\"Version\": \"1.3.0.0\"", output);
+            Assert.Contains("\"Version\": \"1.3.2.7\"", output);
         }
 
         [Fact]
