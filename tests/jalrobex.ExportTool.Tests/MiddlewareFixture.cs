@@ -47,6 +47,8 @@ namespace jalrobex.ExportTool.Tests
                 RedirectStandardError = true,
                 WorkingDirectory = AppContext.BaseDirectory
             };
+            // The terminal type fixes the colour codes the program writes.
+            start.Environment["TERM"] = "xterm";
             using var process = Process.Start(start);
             process.StandardInput.Write(input);
             process.StandardInput.Close();
