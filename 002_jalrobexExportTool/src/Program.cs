@@ -170,7 +170,7 @@ namespace jalrobex.ExportTool
           var message = Console.ReadLine();
           // A non-empty message is wrapped as a one-field JSON object. An empty message is sent as
           // an empty string.
-          if (message != "") message = "{\"message\": \"" + message + "\"}";
+          if (message != "") message = "{\"message\": " + JsonConvert.SerializeObject(message) + "}";
           var request = ReceiptRequests.ZeroReceiptRequest(++i, cashboxid.ToString(), 0x4652_0000_0000_0014, message);
           Console.WriteLine("\r\n{0}\r\n", JsonConvert.SerializeObject(request, Newtonsoft.Json.Formatting.Indented));
           Response(_middlewareCommunicationProvider.Sign(request));
@@ -204,7 +204,7 @@ namespace jalrobex.ExportTool
           try
           {
             Console.Write("\r\n     L'archive est en cours de création ! ");
-            string zipFilePath = string.Format("archive_{0}.zip", DateTime.Now.ToString("yyyyMMdd_hhmmss"));
+            string zipFilePath = string.Format("archive_{0}.zip", DateTime.Now.ToString("yyyyMMdd_HHmmss"));
             using (System.IO.FileStream fileWriteStream = System.IO.File.Open(string.Format("{0}{1}", path, zipFilePath), System.IO.FileMode.Create))
             using (var stream = _middlewareCommunicationProvider.Journal(0x4652_0000_0001_0010, request_response.ftQueueRow, 0))
             {
@@ -402,10 +402,11 @@ namespace jalrobex.ExportTool
       {
         Console.Write("\r\n     Saisissez le numéro ftQueueRow ArchiveRequest: ");
         string inputQueueRow = Console.ReadLine();
-        // int.Parse throws FormatException on non-numeric input, which ends the program.
-        int iQueueRow = int.Parse(inputQueueRow);
-
-        ExportJournalByQueueRow(path, 0x4652_0000_0001_0010, "Archive", iQueueRow);
+        // Non-numeric input exports nothing and goes back to the main menu.
+        if (int.TryParse(inputQueueRow, out int iQueueRow))
+        {
+          ExportJournalByQueueRow(path, 0x4652_0000_0001_0010, "Archive", iQueueRow);
+        }
 
       }
     }

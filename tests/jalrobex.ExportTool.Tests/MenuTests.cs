@@ -86,8 +86,9 @@ namespace jalrobex.ExportTool.Tests
             var signed = provider.Sign(ticket);
             var row = provider.Sign(ReceiptRequests.ZeroReceiptRequest(2, _middleware.CashBoxId.ToString(), 0x4652_0000_0000_0015)).ftQueueRow;
 
-            var (_, output) = _middleware.RunProgram($"7\n{_folder}\n1\n7\n{_folder}\n14\n{row}\nexit\n");
+            var (code, output) = _middleware.RunProgram($"7\n{_folder}\n14\nabc\n7\n{_folder}\n1\n7\n{_folder}\n14\n{row}\nexit\n");
 
+            Assert.Equal(0, code);
             Assert.Contains($"Le total perpétuel est: {15.5m}", output);
             Assert.Equal(16, Directory.GetFiles(_folder).Length);
             Assert.Contains(signed.ftReceiptIdentification, File.ReadAllText(Directory.GetFiles(_folder, "*(Tickets)*").Single()));
@@ -120,20 +121,26 @@ namespace jalrobex.ExportTool.Tests
         }
 
         [Fact]
-        public void Menu9Options2To4ReportATamperedFileHashOrChainInRed()
+        public void Menu9Options2To4ReportATamperedFileHashChainOrSchemaInRed()
         {
             var folder = Path.Combine(_folder, "archive");
-            ZipFile.ExtractToDirectory(DownloadArchive(_folder), folder);
+            var closingFolder = Path.Combine(_folder, "closing");
+            var zip = DownloadArchive(_folder);
+            ZipFile.ExtractToDirectory(zip, folder);
+            ZipFile.ExtractToDirectory(zip, closingFolder);
+            var closing = Path.Combine(closingFolder, "journalClosing.xml");
+            File.WriteAllText(closing, File.ReadAllText(closing).Replace("<Data>", "<Note /><Data>"));
             var journal = Path.Combine(folder, "journalReceipt.xml");
             File.WriteAllText(journal, File.ReadAllText(journal).Replace("<ReceiptIdentification>ft", "<ReceiptIdentification>fu"));
             var queueItems = Path.Combine(folder, "QueueItems.json");
             File.WriteAllText(queueItems, Regex.Replace(File.ReadAllText(queueItems), "(\"responseHash\": \")(.)", m => m.Groups[1].Value + (m.Groups[2].Value == "A" ? "B" : "A")));
 
-            var (_, output) = _middleware.RunProgram($"9\n2\n{folder}\n9\n3\n{folder}\n9\n4\n{folder}\nexit\n");
+            var (_, output) = _middleware.RunProgram($"9\n2\n{folder}\n9\n3\n{folder}\n9\n4\n{folder}\n9\n4\n{closingFolder}\nexit\n");
 
             Assert.Matches("\u001b\\[31m[^\n]*File hash of 'journalReceipt.xml' is invalid", output);
             Assert.Matches("\u001b\\[31m[^\n]*Request/response hash of queue item '[-0-9a-f]+' is invalid", output);
             Assert.Matches("\u001b\\[31m[^\n]*Chain is broken at receipt 'fu", output);
+            Assert.Matches("\u001b\\[31m[^\n]*Could not validate '[^']*journalClosing.xml'", output);
         }
 
         private string DownloadArchive(string folder)

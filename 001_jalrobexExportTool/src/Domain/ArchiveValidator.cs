@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Xml.Linq;
 using System.Xml.Schema;
 using jalrobex.ExportTool.Data;
 using jalrobex.ExportTool.Extensions;
@@ -98,7 +99,13 @@ namespace jalrobex.ExportTool.Domain
                     continue;
                 }
 
-                ConsoleHelper.CheckForNull(xset, $"Could not validate '{file}'");
+                string error = null;
+                XDocument.Load(file.FullName).Validate(xset, (sender, e) => error ??= e.Message);
+                if (error != null)
+                {
+                    ConsoleHelper.Error($"Could not validate '{file}': {error}");
+                    return;
+                }
             }
 
             foreach (var file in files)

@@ -22,13 +22,5 @@ namespace jalrobex.ExportTool.Domain
             Console.ResetColor();
             Console.WriteLine($"Press any key to exit");
         }
-
-        public static void CheckForNull(object value, string message)
-        {
-            if (value == null)
-            {
-                Error(message);
-            }
-        }
     }
 }

@@ -254,10 +254,10 @@ namespace jalrobex.ExportTool.Domain
         /// </summary>
         public void DownloadJournalToFile(string path, long ftJournalType, long from = 0, long to = 0)
         {
-            // The file is created before the request, so a failed request still leaves an empty or
-            // truncated file; a null stream makes CopyTo throw.
-            using (var fileStream = File.Open(path, FileMode.Create))
+            // The request is made before the file is created, so a failed request leaves any
+            // existing file as it was; a null stream makes CopyTo throw.
             using (var responseStream = Journal(ftJournalType, from, to))
+            using (var fileStream = File.Open(path, FileMode.Create))
             {
                 responseStream.CopyTo(fileStream);
             }
