@@ -205,8 +205,8 @@ namespace jalrobex.ExportTool
           {
             Console.Write("\r\n     L'archive est en cours de création ! ");
             string zipFilePath = string.Format("archive_{0}.zip", DateTime.Now.ToString("yyyyMMdd_HHmmss"));
-            using (System.IO.FileStream fileWriteStream = System.IO.File.Open(string.Format("{0}{1}", path, zipFilePath), System.IO.FileMode.Create))
             using (var stream = _middlewareCommunicationProvider.Journal(0x4652_0000_0001_0010, request_response.ftQueueRow, 0))
+            using (System.IO.FileStream fileWriteStream = System.IO.File.Open(string.Format("{0}{1}", path, zipFilePath), System.IO.FileMode.Create))
             {
               stream.CopyTo(fileWriteStream);
             }
