@@ -14,7 +14,7 @@ namespace jalrobex.ExportTool
 {
   internal class Program
   {
-    static int i = 0;
+    static int receiptCounter = 0;
     /// <summary>
     /// This default is always replaced by options.url in Main.
     /// </summary>
@@ -141,7 +141,7 @@ namespace jalrobex.ExportTool
         {
           // The counter is incremented before use, so the first request in a run gets 1. It is not
           // persisted and restarts at 1 on each launch.
-          var request = ReceiptRequests.ZeroReceiptRequest(++i, cashboxid.ToString(), 0x4652_0000_0000_000F, "");
+          var request = ReceiptRequests.ZeroReceiptRequest(++receiptCounter, cashboxid.ToString(), 0x4652_0000_0000_000F, "");
           Console.WriteLine("\r\n\r\n");
           Console.ForegroundColor = ConsoleColor.Green;
           Console.Write(" {0:G} Demande de reçu zéro (zero receipt) : ", DateTime.Now);
@@ -151,7 +151,7 @@ namespace jalrobex.ExportTool
         }
         if (number == 4)
         {
-          var request = ReceiptRequests.ZeroReceiptRequest(++i, cashboxid.ToString(), 0x4652_0000_0000_0013, "");
+          var request = ReceiptRequests.ZeroReceiptRequest(++receiptCounter, cashboxid.ToString(), 0x4652_0000_0000_0013, "");
           Console.WriteLine("\r\n\r\n");
           Console.ForegroundColor = ConsoleColor.Green;
           Console.WriteLine(" {0:G} Demande de reçu d'audit (audit receipt) : ", DateTime.Now);
@@ -171,7 +171,7 @@ namespace jalrobex.ExportTool
           // A non-empty message is wrapped as a one-field JSON object. An empty message is sent as
           // an empty string.
           if (message != "") message = "{\"message\": " + JsonConvert.SerializeObject(message) + "}";
-          var request = ReceiptRequests.ZeroReceiptRequest(++i, cashboxid.ToString(), 0x4652_0000_0000_0014, message);
+          var request = ReceiptRequests.ZeroReceiptRequest(++receiptCounter, cashboxid.ToString(), 0x4652_0000_0000_0014, message);
           Console.WriteLine("\r\n{0}\r\n", JsonConvert.SerializeObject(request, Newtonsoft.Json.Formatting.Indented));
           Response(_middlewareCommunicationProvider.Sign(request));
         }
@@ -182,7 +182,7 @@ namespace jalrobex.ExportTool
           Console.ForegroundColor = ConsoleColor.Green;
           Console.Write(" {0:G} Demande de reçu d'archive (archive receipt) : ", DateTime.Now);
           Console.ForegroundColor = ConsoleColor.White;
-          var request = ReceiptRequests.ZeroReceiptRequest(++i, cashboxid.ToString(), 0x4652_0000_0000_0015, "");
+          var request = ReceiptRequests.ZeroReceiptRequest(++receiptCounter, cashboxid.ToString(), 0x4652_0000_0000_0015, "");
           Console.WriteLine("\r\n{0}\r\n", JsonConvert.SerializeObject(request, Newtonsoft.Json.Formatting.Indented));
           // The response is kept because its ftQueueRow selects which archive the journal call
           // below returns.
@@ -577,8 +577,6 @@ namespace jalrobex.ExportTool
       if (name.IndexOf("Complet") > 0)
       {
         configuration = JsonConvert.DeserializeObject<CashBoxConfiguration>(jsonAPI);
-        // This loop variable shadows the static receipt counter i; reusing the field here would
-        // change the numbering of later receipt requests.
         for (int i = 0; i < configuration.QueueFRList.Count; i++)
         {
           // Cashbox id and Siret always come from the first entry of their lists, and ftQueueId

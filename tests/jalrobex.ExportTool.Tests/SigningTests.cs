@@ -46,8 +46,8 @@ namespace jalrobex.ExportTool.Tests
                 _middleware.Provider().Sign(ReceiptRequests.ZeroReceiptRequest(n, _middleware.CashBoxId.ToString(), 0x4652_0000_0000_000F));
             }
             _middleware.RunProgram($"8\n{folder}\n1\nexit\n");
-            var receiptJournals = MiddlewareDataRepository.GetReceiptJournalsFromFileAsync(Directory.GetFiles(folder, "*(ReceiptJournal)*").Single());
-            var queueItems = MiddlewareDataRepository.GetQueueItemsFromFileAsync(Directory.GetFiles(folder, "*(QueueItemJournal)*").Single()).ToDictionary(q => q.ftQueueItemId);
+            var receiptJournals = MiddlewareDataRepository.GetReceiptJournalsFromFile(Directory.GetFiles(folder, "*(ReceiptJournal)*").Single());
+            var queueItems = MiddlewareDataRepository.GetQueueItemsFromFile(Directory.GetFiles(folder, "*(QueueItemJournal)*").Single()).ToDictionary(q => q.ftQueueItemId);
 
             Assert.Equal((true, ""), Chainer.CheckIfChainIsBroken(receiptJournals, queueItems));
             // Each chain value rests on the receipt before: without the first, the second breaks.

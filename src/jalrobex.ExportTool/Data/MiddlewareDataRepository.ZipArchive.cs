@@ -10,7 +10,7 @@ namespace jalrobex.ExportTool.Data
 {
     public static class MiddlewareDataRepository
     {
-        public static List<ftReceiptJournal> GetReceiptJournalsFromFileAsync(string file)
+        public static List<ftReceiptJournal> GetReceiptJournalsFromFile(string file)
         {
             using var fileStream = File.OpenRead(file);
 
@@ -22,7 +22,7 @@ namespace jalrobex.ExportTool.Data
         }
 
 
-        public static List<ftQueueItem> GetQueueItemsFromFileAsync(string file)
+        public static List<ftQueueItem> GetQueueItemsFromFile(string file)
         {
             using var fileStream = File.OpenRead(file);
 

@@ -10,7 +10,7 @@ namespace jalrobex.ExportTool.Data
 {
     public static class MiddlewareDataRepository
     {
-        public static List<ftReceiptJournal> GetReceiptJournalsFromFileAsync(string file)
+        public static List<ftReceiptJournal> GetReceiptJournalsFromFile(string file)
         {
             // BadDataFound set to null skips malformed fields instead of throwing, so bad rows may
             // load with partial values.
@@ -23,7 +23,7 @@ namespace jalrobex.ExportTool.Data
             }
         }
 
-        public static List<ftQueueItem> GetQueueItemsFromFileAsync(string file)
+        public static List<ftQueueItem> GetQueueItemsFromFile(string file)
         {
             using (var reader = new StreamReader(file))
             using (var csv = new CsvReader(reader, new CsvConfiguration(CultureInfo.InvariantCulture) { BadDataFound = null }))

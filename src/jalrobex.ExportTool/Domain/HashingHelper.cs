@@ -11,9 +11,9 @@ namespace jalrobex.ExportTool.Domain
     {
         public static bool CheckItemHash(string previousHash, ftReceiptJournal receiptJournal, ftQueueItem queueItem)
         {
-            var hashableByteArray = HashingHelper.GenerateHash(previousHash, receiptJournal, queueItem);
+            var hashByteArray = HashingHelper.GenerateHash(previousHash, receiptJournal, queueItem);
 
-            var currenthash = BitConverter.ToString(hashableByteArray).Replace("-", "");
+            var currenthash = BitConverter.ToString(hashByteArray).Replace("-", "");
 
             return currenthash == receiptJournal.ftReceiptHash;
         }

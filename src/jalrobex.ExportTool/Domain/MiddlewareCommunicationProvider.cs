@@ -148,24 +148,24 @@ namespace jalrobex.ExportTool.Domain
             // Dates go as "\/Date(ticks)\/" and the same settings parse the response.
             var settings = new Newtonsoft.Json.JsonSerializerSettings { DateFormatHandling = DateFormatHandling.MicrosoftDateFormat };
 
-            var _request = JsonConvert.SerializeObject(request, settings);
+            var requestJson = JsonConvert.SerializeObject(request, settings);
 
-            var _httpRequest = (HttpWebRequest)WebRequest.Create(_url + "json/sign");
+            var httpRequest = (HttpWebRequest)WebRequest.Create(_url + "json/sign");
 
-            _httpRequest.Method = "POST";
-            _httpRequest.ContentType = "application/json;charset=utf-8";
-            _httpRequest.Headers.Add("cashboxid", _cashBoxId.ToString());
-            _httpRequest.Headers.Add("accesstoken", _accessToken);
+            httpRequest.Method = "POST";
+            httpRequest.ContentType = "application/json;charset=utf-8";
+            httpRequest.Headers.Add("cashboxid", _cashBoxId.ToString());
+            httpRequest.Headers.Add("accesstoken", _accessToken);
 
-            var byteArray = Encoding.UTF8.GetBytes(_request);
-            _httpRequest.ContentLength = byteArray.Length;
+            var byteArray = Encoding.UTF8.GetBytes(requestJson);
+            httpRequest.ContentLength = byteArray.Length;
 
-            using (var requestStream = _httpRequest.GetRequestStream())
+            using (var requestStream = httpRequest.GetRequestStream())
             {
                 requestStream.Write(byteArray, 0, byteArray.Length);
             }
 
-            var response = (HttpWebResponse)_httpRequest.GetResponse();
+            var response = (HttpWebResponse)httpRequest.GetResponse();
 
             if (response.StatusCode == HttpStatusCode.OK)
             {
@@ -185,20 +185,20 @@ namespace jalrobex.ExportTool.Domain
             var requestSerializer = new DataContractSerializer(typeof(ReceiptRequest));
             requestSerializer.WriteObject(memoryStream, request);
 
-            var _request = (HttpWebRequest)WebRequest.Create(_url + "xml/sign");
+            var httpRequest = (HttpWebRequest)WebRequest.Create(_url + "xml/sign");
 
-            _request.Method = "POST";
-            _request.ContentType = "application/xml;charset=utf-8";
-            _request.Headers.Add("cashboxid", _cashBoxId.ToString());
-            _request.Headers.Add("accesstoken", _accessToken);
-            _request.ContentLength = memoryStream.Length;
+            httpRequest.Method = "POST";
+            httpRequest.ContentType = "application/xml;charset=utf-8";
+            httpRequest.Headers.Add("cashboxid", _cashBoxId.ToString());
+            httpRequest.Headers.Add("accesstoken", _accessToken);
+            httpRequest.ContentLength = memoryStream.Length;
 
-            using (var requestStream = _request.GetRequestStream())
+            using (var requestStream = httpRequest.GetRequestStream())
             {
                 requestStream.Write(memoryStream.ToArray(), 0, (int)memoryStream.Length);
             }
 
-            var response = (HttpWebResponse)_request.GetResponse();
+            var response = (HttpWebResponse)httpRequest.GetResponse();
             if (response.StatusCode == HttpStatusCode.OK)
             {
                 // A separate serializer is needed because the response type differs from the
