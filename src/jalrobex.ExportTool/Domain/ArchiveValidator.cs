@@ -132,10 +132,8 @@ namespace jalrobex.ExportTool.Domain
 
             if (!isvalid.Item1)
             {
-                {
-                    ConsoleHelper.Error(isvalid.Item2);
-                    return;
-                }
+                ConsoleHelper.Error(isvalid.Item2);
+                return;
             }
 
 

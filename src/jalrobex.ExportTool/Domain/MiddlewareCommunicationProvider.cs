@@ -123,7 +123,7 @@ namespace jalrobex.ExportTool.Domain
                 Console.WriteLine($"{DateTime.Now:G} Écho {Encoding.UTF8.GetString(memoryStream.ToArray())}");
                 // Rewind before deserializing; CopyTo left the position at the end.
                 memoryStream.Position = 0;
-                var echo = (string) serializer.ReadObject(memoryStream);
+                serializer.ReadObject(memoryStream);
             }
             else
             {
@@ -171,8 +171,7 @@ namespace jalrobex.ExportTool.Domain
             {
                 using (var streamReader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                 {
-                    var receiptResponse = JsonConvert.DeserializeObject<ReceiptResponse>(streamReader.ReadToEnd(), settings);
-                    return receiptResponse;
+                    return JsonConvert.DeserializeObject<ReceiptResponse>(streamReader.ReadToEnd(), settings);
                 }
             }
             // Null means a non-OK status that did not throw; callers must check for it.
@@ -210,9 +209,7 @@ namespace jalrobex.ExportTool.Domain
 
                 memoryStream.Position = 0;
 
-                var receiptResponse = (ReceiptResponse)responseSerializer.ReadObject(memoryStream);
-
-                return receiptResponse;
+                return (ReceiptResponse)responseSerializer.ReadObject(memoryStream);
             }
             return null;
         }
