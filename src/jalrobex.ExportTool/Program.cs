@@ -420,12 +420,12 @@ namespace jalrobex.ExportTool
       Console.WriteLine("        4: Vérification du chaînage");
       Console.WriteLine("        0: Retour vers le menu principal");
       Console.Write("\r\n     Saisissez le numéro : ");
-      int choose_export;
-      int.TryParse(Console.ReadLine(), out choose_export);
+      int choose_check;
+      int.TryParse(Console.ReadLine(), out choose_check);
 
       // Option 1 expects the path of a zip file. Options 2–4 expect a folder holding the extracted
       // archive.
-      if (choose_export == 1)
+      if (choose_check == 1)
       {
         Console.WriteLine("\r\n\r\n");
         Console.ForegroundColor = ConsoleColor.Green;
@@ -434,7 +434,7 @@ namespace jalrobex.ExportTool
         ArchiveValidator.ValidateArchiveZipFile(Console.ReadLine());
       }
 
-      if (choose_export == 2)
+      if (choose_check == 2)
       {
         Console.WriteLine("\r\n\r\n");
         Console.ForegroundColor = ConsoleColor.Green;
@@ -443,7 +443,7 @@ namespace jalrobex.ExportTool
         ArchiveValidator.ValidateFileHashForArchive(Console.ReadLine());
       }
 
-      if (choose_export == 3)
+      if (choose_check == 3)
       {
         Console.WriteLine("\r\n\r\n");
         Console.ForegroundColor = ConsoleColor.Green;
@@ -452,7 +452,7 @@ namespace jalrobex.ExportTool
         ArchiveValidator.ValidateRequestResponseHashes(Console.ReadLine());
       }
 
-      if (choose_export == 4)
+      if (choose_check == 4)
       {
         Console.WriteLine("\r\n\r\n");
         Console.ForegroundColor = ConsoleColor.Green;
